@@ -1,0 +1,13 @@
+namespace WinScraper.Core.Updates;
+
+/// <summary>Result of an update check.</summary>
+public enum UpdateOutcome
+{
+    /// <summary>
+    /// Failed means the check itself failed; Disabled means no check was made.
+    /// </summary>
+    UpToDate,
+    UpdateAvailable,
+    Failed,
+    Disabled
+}
