@@ -143,7 +143,7 @@ public sealed class LicenseToken
 
     // ------------------------------------------------------------------ internals
 
-    private static bool VerifySignature(byte[] payloadBytes, byte[] signatureBytes)
+    internal static bool VerifySignature(byte[] payloadBytes, byte[] signatureBytes)
     {
         try
         {
@@ -290,7 +290,7 @@ public sealed class LicenseToken
         return true;
     }
 
-    private static byte[] FromBase64Url(string text)
+    internal static byte[] FromBase64Url(string text)
     {
         var builder = new StringBuilder(text.Length + 3);
         foreach (var c in text)
