@@ -23,6 +23,9 @@ public sealed class BrowserOptions
     public bool BlockImages { get; set; }
 
     public bool PrivateMode { get; set; }
+
+    /// <summary>Show the browser window (<see cref="ScrapeJob.ShowBrowser"/>); false runs it headless.</summary>
+    public bool ShowWindow { get; set; }
 }
 
 /// <summary>

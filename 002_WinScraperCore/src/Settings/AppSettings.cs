@@ -41,6 +41,9 @@ public sealed class AppSettings
 
     public int BrowserHeight { get; set; } = 900;
 
+    /// <summary>The Chromium program that runs the pages.</summary>
+    public string ChromiumPath { get; set; } = "/usr/bin/chromium";
+
     /// <summary>Close cookie and consent banners after every page load.</summary>
     public bool AutoDismissBanners { get; set; } = true;
 
