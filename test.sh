@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-dotnet build tests/WinScraper.Tests -c Release -nologo -v q
+dotnet build tests/WinScraper.Tests -c Release -nologo -v q -clp:ErrorsOnly
 
 out=tests/WinScraper.Tests/bin/Release/net48
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"

@@ -147,7 +147,7 @@ public class LicensingTests
         Assert.True(result.Status.LastCheckFailed);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -308,11 +308,13 @@ public sealed class LogListView : UserControl
         ApplyColumnWidths();
     }
 
+#if !MONO // Mono's Windows Forms has no DPI-change events.
     protected override void OnDpiChangedAfterParent(EventArgs e)
     {
         base.OnDpiChangedAfterParent(e);
         ApplyColumnWidths();
     }
+#endif
 
     protected override void Dispose(bool disposing)
     {
@@ -616,16 +618,16 @@ public sealed class LogListView : UserControl
         }
 
         // The widths are stored in logical units and scaled for the current DPI on each call.
-        var time = LogicalToDeviceUnits(TimeColumnWidth);
-        var level = LogicalToDeviceUnits(LevelColumnWidth);
-        var category = LogicalToDeviceUnits(CategoryColumnWidth);
+        var time = this.LogicalToDeviceUnits(TimeColumnWidth);
+        var level = this.LogicalToDeviceUnits(LevelColumnWidth);
+        var category = this.LogicalToDeviceUnits(CategoryColumnWidth);
         _list.Columns[0].Width = time;
         _list.Columns[1].Width = level;
         _list.Columns[2].Width = category;
 
         // Message column absorbs the remainder.
-        var width = _list.ClientSize.Width - time - level - category - LogicalToDeviceUnits(4);
-        _list.Columns[3].Width = Math.Max(LogicalToDeviceUnits(MinimumMessageWidth), width);
+        var width = _list.ClientSize.Width - time - level - category - this.LogicalToDeviceUnits(4);
+        _list.Columns[3].Width = Math.Max(this.LogicalToDeviceUnits(MinimumMessageWidth), width);
     }
 
     private void OnFollowChanged(object? sender, EventArgs e)

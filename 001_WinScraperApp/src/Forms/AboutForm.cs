@@ -52,11 +52,13 @@ public sealed class AboutForm : Form
         LoadLogo();
     }
 
+#if !MONO // Mono's Windows Forms has no DPI-change events.
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
         LoadLogo();
     }
+#endif
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
@@ -400,7 +402,7 @@ public sealed class AboutForm : Form
         {
             // 64x64 logical units scale to device pixels, for example 128x128 at 200 percent.
             Size logicalSize = new(64, 64);
-            Size pixelSize = LogicalToDeviceUnits(logicalSize);
+            Size pixelSize = this.LogicalToDeviceUnits(logicalSize);
             _logo.Size = pixelSize;
 
             using Icon source = new(AppIcon.Load() ?? SystemIcons.Application, pixelSize);

@@ -456,7 +456,7 @@ public sealed class ActivationForm : Form
 
             // The slack is scaled with DPI so the gap under the last row stays the same at every
             // display scale.
-            int slack = LogicalToDeviceUnits(8);
+            int slack = this.LogicalToDeviceUnits(8);
             var screen = Screen.FromControl(this).WorkingArea;
             // The cap is at least 360 pixels even on a tiny working area; the 80 leaves room for
             // the caption and borders. For example, a 1040-pixel working area caps the client

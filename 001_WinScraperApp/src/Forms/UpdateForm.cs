@@ -631,7 +631,7 @@ namespace WinScraper.App.Forms
                 Render();
                 // Only a conclusive answer moves the last check time; a failed or invalid check
                 // leaves it, so the check is due again.
-                if (result.Outcome == UpdateOutcome.Current || result.Outcome == UpdateOutcome.Newer)
+                if (result.Outcome == UpdateOutcome.UpToDate || result.Outcome == UpdateOutcome.UpdateAvailable)
                     StampLastCheck();
             }
             catch (OperationCanceledException)
@@ -655,12 +655,12 @@ namespace WinScraper.App.Forms
             _failure = string.Empty;
             switch (result.Outcome)
             {
-                // A Newer outcome that reports no update falls to the default branch and is shown
+                // An UpdateAvailable outcome that reports no update falls to the default branch and is shown
                 // as a failure with the result's error or the offline text.
-                case UpdateOutcome.Newer when result.HasUpdate:
+                case UpdateOutcome.UpdateAvailable when result.HasUpdate:
                     _stage = Stage.Available;
                     break;
-                case UpdateOutcome.Current:
+                case UpdateOutcome.UpToDate:
                     _stage = Stage.UpToDate;
                     break;
                 case UpdateOutcome.Invalid:
@@ -728,6 +728,7 @@ namespace WinScraper.App.Forms
             if (IsDisposed || _stage != Stage.Downloading)
                 return;
             int clamped = Math.Min(100, Math.Max(0, percent));
+            _percent = clamped;
             // Repeated reports of the same clamped percent change nothing on screen and are
             // ignored.
             if (clamped == _percent)
@@ -974,19 +975,19 @@ namespace WinScraper.App.Forms
         {
             // The 64 logical units are the root padding (18 + 18) plus the card padding (14 + 14).
             // The scroll bar is subtracted as if always present.
-            int width = ClientSize.Width - LogicalToDeviceUnits(64) - SystemInformation.VerticalScrollBarWidth;
+            int width = ClientSize.Width - this.LogicalToDeviceUnits(64) - SystemInformation.VerticalScrollBarWidth;
             // Text is never measured narrower than 120 pixels, so a squeezed dialog cannot produce
             // an absurd line count.
             if (width < 120)
                 width = 120;
             Size measured = TextRenderer.MeasureText(text, _notesBox.Font, new Size(width, 0),
                 TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
-            int minimum = LogicalToDeviceUnits(NotesMinimumHeight);
-            int maximum = LogicalToDeviceUnits(NotesMaximumHeight);
+            int minimum = this.LogicalToDeviceUnits(NotesMinimumHeight);
+            int maximum = this.LogicalToDeviceUnits(NotesMaximumHeight);
             // Eight logical units are added for the box's own border and inset, and the result is
             // clamped to 52–150 logical units. Text measuring 200 pixels at 100% scaling gives
             // 150, and the box scrolls.
-            return Math.Min(Math.Max(measured.Height + LogicalToDeviceUnits(8), minimum), maximum);
+            return Math.Min(Math.Max(measured.Height + this.LogicalToDeviceUnits(8), minimum), maximum);
         }
 
         #endregion

@@ -536,8 +536,8 @@ public static class Theme
             SetWindowTheme(bar.Handle, string.Empty, string.Empty);
             // The message carries a COLORREF in lParam. The int is widened to IntPtr, so the high
             // bits stay zero.
-            SendMessage(bar.Handle, PbmSetBarColor, System.IntPtr.Zero, ToColorRef(p.Accent));
-            SendMessage(bar.Handle, PbmSetBkColor, System.IntPtr.Zero, ToColorRef(p.SurfaceAlt));
+            SendMessage(bar.Handle, PbmSetBarColor, System.IntPtr.Zero, (System.IntPtr)ToColorRef(p.Accent));
+            SendMessage(bar.Handle, PbmSetBkColor, System.IntPtr.Zero, (System.IntPtr)ToColorRef(p.SurfaceAlt));
             bar.Invalidate();
         }
         catch (System.Exception)
@@ -691,7 +691,7 @@ public static class Theme
 
             // Thickness of the accent strip on the selected tab scales with DPI: 96 DPI gives 2
             // pixels, 192 DPI gives 4. It is never thinner than 2.
-            int activeHeight = System.Math.Max(2, tabs.DeviceDpi / 48);
+            int activeHeight = System.Math.Max(2, DpiUnits.DeviceDpi(tabs) / 48);
             for (int i = 0; i < tabs.TabCount; i++)
             {
                 Rectangle rect = tabs.GetTabRect(i);

@@ -107,9 +107,22 @@ public sealed class ChromiumBrowserSession : IBrowserSession
 
     public async Task EnsureRuntimeAsync(CancellationToken cancellationToken)
     {
-        cancellationToken.ThrowIfCancellationRequested();
-        if (!await Page.EvaluateExpressionAsync<bool>(DomRuntime.IsLoadedExpression).ConfigureAwait(false))
-            await Page.EvaluateExpressionAsync(DomRuntime.Source).ConfigureAwait(false);
+        for (var attempt = 1; ; attempt++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            try
+            {
+                if (!await Page.EvaluateExpressionAsync<bool>(DomRuntime.IsLoadedExpression).ConfigureAwait(false))
+                    await Page.EvaluateExpressionAsync(DomRuntime.Source).ConfigureAwait(false);
+                return;
+            }
+            catch (PuppeteerException) when (attempt < 3)
+            {
+                // A navigation replaced the document under the call (a clicked "next" link): the
+                // new one gets the runtime once it is there.
+                await Task.Delay(200, cancellationToken).ConfigureAwait(false);
+            }
+        }
     }
 
     public async Task ClearBrowsingDataAsync(CancellationToken cancellationToken)

@@ -44,11 +44,17 @@ public sealed class AppSettings
     /// <summary>The Chromium program that runs the pages.</summary>
     public string ChromiumPath { get; set; } = "/usr/bin/chromium";
 
+    /// <summary>The windows use the dark palette.</summary>
+    public bool DarkTheme { get; set; }
+
     /// <summary>Close cookie and consent banners after every page load.</summary>
     public bool AutoDismissBanners { get; set; } = true;
 
     /// <summary>Display language code ("en", "fr").</summary>
     public string Language { get; set; } = "en";
+
+    /// <summary>Address of the update manifest (JSON). Empty = update checks are off.</summary>
+    public string UpdateUrl { get; set; } = string.Empty;
 
     /// <summary>Version the user chose to skip; automatic checks treat it as up to date.</summary>
     public string SkippedUpdateVersion { get; set; } = string.Empty;

@@ -9,5 +9,7 @@ public enum UpdateOutcome
     UpToDate,
     UpdateAvailable,
     Failed,
-    Disabled
+    Disabled,
+    /// <summary>The manifest was fetched but could not be read.</summary>
+    Invalid
 }
