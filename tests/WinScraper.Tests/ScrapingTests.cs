@@ -62,6 +62,9 @@ public class ScrapingTests
         Assert.Equal(1, byFingerprint.DuplicatesSkipped);
         Assert.Equal(new[] { "Name", "Price", "Sku" }, byFingerprint.Columns);
 
+        // The cookie banner was dismissed on load (AutoDismissBanners).
+        Assert.False(DomRuntime.Parse<ActionResult>(await _fx.Session.ExecuteScriptAsync(DomRuntime.Exists("#cookie-banner"), default))!.Found);
+
         Assert.Equal(6, byKey.Records.Count);
         Assert.Equal(2, byKey.DuplicatesSkipped);
         Assert.Equal("SKU-1", byKey.Records[0].GetText("Sku"));
@@ -158,6 +161,14 @@ public class ScrapingTests
 
         Assert.Equal(RunStatus.Completed, result.Status);
         Assert.Equal(new[] { "SKU-6", "SKU-11", "SKU-12", "SKU-13", "SKU-14", "SKU-15" }, result.Records.Select(r => r.GetText("Sku")));
+    }
+
+    [Fact]
+    public async Task A_missing_chromium_is_reported_as_unavailable()
+    {
+        using var session = new ChromiumBrowserSession("/nonexistent/chromium");
+        await Assert.ThrowsAsync<BrowserUnavailableException>(() => session.InitializeAsync(new BrowserOptions(), default));
+        Assert.False(session.IsReady);
     }
 
     [Fact]
