@@ -57,7 +57,7 @@ public sealed class UpdateTests : IDisposable
             Assert.NotNull(Settings.LastUpdateCheckUtc);
 
             var disabled = await Check(string.Empty);
-            Assert.True(Ui.Shows(disabled, Loc.T("update.failed.offline")));
+            Assert.True(Ui.Shows(disabled, Loc.T("update.failed.disabled")));
         });
     }
 
@@ -70,11 +70,18 @@ public sealed class UpdateTests : IDisposable
             Assert.True(Ui.Shows(form, Loc.T("update.available.title", "99.0.0")));
 
             Ui.Showing<Button>(form, Loc.T("update.download")).PerformClick();
+            // The 100% report moves the status to Verifying; dropped reports never get there.
+            var status = Ui.Showing<Label>(form, Loc.T("update.downloading", 0));
+            var shown = new List<string>();
+            status.TextChanged += (_, _) => shown.Add(status.Text);
             await Ui.Until(() => Ui.Shows(form, Loc.T("update.ready")));
 
+            Assert.Contains(Loc.T("update.verifying"), shown);
             Assert.True(Ui.Shows(form, Loc.T("update.install")));
             var installer = Path.Combine(Path.GetTempPath(), "WinScraper-Update", "WinScraper-Setup.sh");
             Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "WinScraper-Setup.sh")), File.ReadAllBytes(installer));
+            // Install now starts the downloaded file, which off Windows must be made executable first.
+            Assert.True(UpdateService.LaunchInstaller(installer));
         });
     }
 

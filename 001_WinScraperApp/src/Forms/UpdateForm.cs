@@ -728,7 +728,6 @@ namespace WinScraper.App.Forms
             if (IsDisposed || _stage != Stage.Downloading)
                 return;
             int clamped = Math.Min(100, Math.Max(0, percent));
-            _percent = clamped;
             // Repeated reports of the same clamped percent change nothing on screen and are
             // ignored.
             if (clamped == _percent)

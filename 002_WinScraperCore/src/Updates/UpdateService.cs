@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using WinScraper.Core.Localization;
 using WinScraper.Core.Settings;
@@ -78,6 +79,7 @@ public static class UpdateService
         if (!Uri.TryCreate(settings.UpdateUrl?.Trim(), UriKind.Absolute, out var address))
         {
             result.Outcome = UpdateOutcome.Disabled;
+            result.Error = Loc.T("update.failed.disabled");
             return result;
         }
 
@@ -162,7 +164,14 @@ public static class UpdateService
 
     /// <summary>Starts the installer; false when the system started nothing.</summary>
     public static bool LaunchInstaller(string path)
-        => File.Exists(path) && Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }) is not null;
+    {
+        // Off Windows a downloaded file is not executable until its mode says so.
+        if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(path)) chmod(path, Convert.ToInt32("755", 8));
+        return File.Exists(path) && Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }) is not null;
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int chmod(string path, int mode);
 
     private static string? Resolve(Uri manifest, string? address)
         => string.IsNullOrWhiteSpace(address) || !Uri.TryCreate(manifest, address!.Trim(), out var full) ? address : full.AbsoluteUri;
