@@ -51,6 +51,12 @@ public class MainFormTests
             await Ui.Until(() => run.Enabled);
 
             Assert.StartsWith(Loc.T("main.finished", RunStatus.Cancelled, 0, 0).Split(':')[0], status.Text);
+
+            // The engine's own reason for a failed run reaches the status line.
+            Ui.Named<TextBox>(form, "startBox").Text = string.Empty;
+            run.PerformClick();
+            await Ui.Until(() => run.Enabled && status.Text.StartsWith(RunStatus.Failed.ToString()));
+            Assert.EndsWith(" " + Loc.T("job.urlRequired"), status.Text);
         });
     }
 }

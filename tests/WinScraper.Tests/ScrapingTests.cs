@@ -134,12 +134,15 @@ public class ScrapingTests
         var engine = new ScraperEngine(_fx.Session, _fx.Settings, _fx.Logger) { ManualLoginHandler = () => { asked++; return Task.FromResult(false); } };
         var refused = await _fx.RunAsync(template, "members.html", job => { job.Username = "demo"; job.Password = "wrong"; }, engine);
         var signedIn = await _fx.RunAsync(template, "members.html", job => { job.Username = "demo"; job.Password = "secret"; }, engine);
+        var stillSignedIn = await _fx.RunAsync(template, "members.html", job => { job.Username = "demo"; job.Password = "secret"; }, engine);
 
         Assert.Equal(RunStatus.Cancelled, refused.Status);
         Assert.Equal(1, asked);
         Assert.Empty(refused.Records);
         Assert.Equal(RunStatus.Completed, signedIn.Status);
         Assert.Equal(new[] { "Ada", "Grace", "Linus" }, signedIn.Records.Select(r => r.GetText("Member")));
+        Assert.True(Logged(Loc.T("log.loginSkipped")));
+        Assert.Equal(3, stillSignedIn.Records.Count);
     }
 
     [Fact]

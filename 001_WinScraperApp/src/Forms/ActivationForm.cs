@@ -881,10 +881,9 @@ public sealed class ActivationForm : Form
             case "not_configured":
                 return Loc.T("license.error.notConfigured");
             default:
-                // Unknown codes fall back to the server's message, then to the raw code, and
-                // finally to an empty string when both are missing.
-                string message = string.IsNullOrWhiteSpace(result.Message) ? (result.ErrorCode ?? string.Empty) : result.Message;
-                return Loc.T("license.error.server", message);
+                // Unknown codes show the service's message, which already puts the server's text in
+                // this sentence; without it the raw code goes in, or an empty string when both are missing.
+                return string.IsNullOrWhiteSpace(result.Message) ? Loc.T("license.error.server", result.ErrorCode ?? string.Empty) : result.Message!;
         }
     }
 

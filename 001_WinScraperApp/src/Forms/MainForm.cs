@@ -319,7 +319,8 @@ public sealed class MainForm : Form
             using var browser = new ChromiumBrowserSession(_settings.ChromiumPath);
             await browser.InitializeAsync(new BrowserOptions
             {
-                ShowWindow = job.ShowBrowser,
+                // A sign-in the operator may finish by hand needs a browser the operator can see.
+                ShowWindow = job.ShowBrowser || template.Login is { AllowManualCompletion: true },
                 Height = _settings.BrowserHeight,
                 UserDataFolder = Path.Combine(AppPaths.Root, "Browser"),
             }, _run.Token);
@@ -328,6 +329,7 @@ public sealed class MainForm : Form
             var result = await engine.RunAsync(job, progress, _run.Token);
             var files = await new ExportService().ExportAsync(result, job, ExportOptions.FromSettings(_settings), logger, _run.Token);
             _statusLabel.Text = Loc.T("main.finished", result.Status, result.RecordCount, files.Count);
+            if (!string.IsNullOrEmpty(result.Error)) _statusLabel.Text += " " + result.Error;
         }
         catch (OperationCanceledException)
         {
@@ -395,7 +397,8 @@ public sealed class MainForm : Form
     {
         var status = LicenseService.Current;
         using var activation = new ActivationForm(trialExpired: status.IsTrial && status.IsExpired);
-        activation.ShowDialog(this);
+        // Quit (Cancel) ends the program, as it does at start; Later (OK) keeps it open.
+        if (activation.ShowDialog(this) == DialogResult.Cancel) Close();
     }
 
     /// <summary>At start, a quiet update check once a day; an update not skipped is offered.</summary>

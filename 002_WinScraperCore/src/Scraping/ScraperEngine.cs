@@ -206,6 +206,9 @@ public sealed class ScraperEngine
         if (await IsSignedInAsync(login, ct).ConfigureAwait(false) == true)
         {
             _logger.Info(Loc.T("log.loginSkipped"), EngineCategory);
+            // Back to the start page as after a login, so extraction begins on the target page.
+            await NavigateAsync(startUrl, ct).ConfigureAwait(false);
+            await PrepareDocumentAsync(logInjection: false, ct).ConfigureAwait(false);
             return;
         }
 
