@@ -145,9 +145,16 @@
   }
 
   function mark(el, color) {
-    var saved = el.style.outline;
+    // The undo puts back the style attribute as written, or none where there was none. It is set
+    // before it is removed: Chromium leaves style="" where an unsaved inline style is removed.
+    var saved = el.getAttribute('style');
     el.style.outline = '2px solid ' + color;
-    return function () { el.style.outline = saved; };
+    return function () { el.setAttribute('style', saved || ''); if (saved === null) el.removeAttribute('style'); };
+  }
+
+  /** Takes the hover mark off, so a mark put on after it saves the element's own outline. */
+  function unhover() {
+    if (picker.over) { picker.over(); picker.over = null; }
   }
 
   // ---------------------------------------------------------------- the API
@@ -294,6 +301,7 @@
             e.preventDefault();
             e.stopPropagation();
             picker.picks.push({ selector: selectorFor(e.target), text: collapse(textOf(e.target)).slice(0, 200) });
+            unhover();
             picker.marked.push(mark(e.target, '#e0a030'));
           }
         };
@@ -309,7 +317,7 @@
         document.removeEventListener('click', picker.handlers.click, true);
         picker.handlers = null;
       }
-      if (picker.over) { picker.over(); picker.over = null; }
+      unhover();
       return { ok: true };
     },
 
@@ -322,7 +330,9 @@
 
     pickClear: function () {
       picker.picks = [];
-      picker.marked.forEach(function (undo) { undo(); });
+      // Undone newest first, so an element picked twice gets its own outline back.
+      unhover();
+      picker.marked.reverse().forEach(function (undo) { undo(); });
       picker.marked = [];
       return { ok: true };
     },

@@ -115,7 +115,7 @@ public class ScrapingTests
         {
             Login = new LoginDefinition
             {
-                LoginUrl = BrowserFixture.Site("login.html"),
+                LoginUrl = _fx.Served("login.html"),
                 SignedInSelector = "#account",
                 SettleMs = 100,
                 Steps =
@@ -127,14 +127,16 @@ public class ScrapingTests
             },
             Extraction = { RowSelector = "tr.member", Fields = { new FieldDefinition { Name = "Member", Selector = "td" } } },
         };
-        await _fx.Session.NavigateAsync(BrowserFixture.Site("login.html"), 5000, CancellationToken.None);
+        await _fx.Session.NavigateAsync(_fx.Served("login.html"), 5000, CancellationToken.None);
         await _fx.Session.ClearBrowsingDataAsync(CancellationToken.None);
 
         var asked = 0;
         var engine = new ScraperEngine(_fx.Session, _fx.Settings, _fx.Logger) { ManualLoginHandler = () => { asked++; return Task.FromResult(false); } };
-        var refused = await _fx.RunAsync(template, "members.html", job => { job.Username = "demo"; job.Password = "wrong"; }, engine);
-        var signedIn = await _fx.RunAsync(template, "members.html", job => { job.Username = "demo"; job.Password = "secret"; }, engine);
-        var stillSignedIn = await _fx.RunAsync(template, "members.html", job => { job.Username = "demo"; job.Password = "secret"; }, engine);
+        Task<ScrapeResult> SignIn(string password)
+            => _fx.RunAsync(template, "members.html", job => { job.StartValue = _fx.Served("members.html"); job.Username = "demo"; job.Password = password; }, engine);
+        var refused = await SignIn("wrong");
+        var signedIn = await SignIn("secret");
+        var stillSignedIn = await SignIn("secret");
 
         Assert.Equal(RunStatus.Cancelled, refused.Status);
         Assert.Equal(1, asked);
@@ -218,11 +220,21 @@ public class ScrapingTests
 
         Assert.Equal(10, DomRuntime.Parse<ActionResult>(await Run(DomRuntime.HighlightSelector(".name", null, 100)))!.Count);
 
+        // Picking marks elements over their own outlines and leaves every style as it found it.
+        const string styles = "JSON.stringify(Array.from(document.querySelectorAll('*'), e => e.getAttribute('style')))";
+        const string hover = "document.querySelector('{0}').dispatchEvent(new MouseEvent('mouseover', {{ bubbles: true }}))";
+        await Run("document.querySelector('li.product .price').setAttribute('style', 'outline:1px dotted green')");
+        await Task.Delay(300);
+        var before = await Run(styles);
         Assert.True(DomRuntime.Parse<DomResult>(await Run(DomRuntime.PickStart("field", "li.product")))!.Ok);
+        await Run(string.Format(hover, "li.product .price"));
         await Run("document.querySelector('li.product .price').click()");
+        await Run(string.Format(hover, "li.product"));
+        Assert.Equal("\"rgb(224, 160, 48) solid 2px\"", await Run("document.querySelector('li.product .price').style.outline"));
         Assert.Contains("\"selector\":\"span.price\"", await Run(DomRuntime.PickPoll()));
         Assert.Contains("\"picks\":[]", await Run(DomRuntime.PickPoll()));
         Assert.True(DomRuntime.Parse<DomResult>(await Run(DomRuntime.PickClear()))!.Ok);
         Assert.True(DomRuntime.Parse<DomResult>(await Run(DomRuntime.PickStop()))!.Ok);
+        Assert.Equal(before, await Run(styles));
     }
 }
