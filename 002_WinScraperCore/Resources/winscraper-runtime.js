@@ -146,7 +146,8 @@
 
   function mark(el, color) {
     // The undo puts back the style attribute as written, or none where there was none. It is set
-    // before it is removed: Chromium leaves style="" where an unsaved inline style is removed.
+    // before it is removed: Chromium leaves style="" where removeAttribute follows an inline style
+    // change not yet written back to the attribute.
     var saved = el.getAttribute('style');
     el.style.outline = '2px solid ' + color;
     return function () { el.setAttribute('style', saved || ''); if (saved === null) el.removeAttribute('style'); };

@@ -224,7 +224,7 @@ public class ScrapingTests
         const string styles = "JSON.stringify(Array.from(document.querySelectorAll('*'), e => e.getAttribute('style')))";
         const string hover = "document.querySelector('{0}').dispatchEvent(new MouseEvent('mouseover', {{ bubbles: true }}))";
         await Run("document.querySelector('li.product .price').setAttribute('style', 'outline:1px dotted green')");
-        await Task.Delay(300);
+        await Task.Delay(300); // the highlight's 100 ms are over
         var before = await Run(styles);
         Assert.True(DomRuntime.Parse<DomResult>(await Run(DomRuntime.PickStart("field", "li.product")))!.Ok);
         await Run(string.Format(hover, "li.product .price"));

@@ -165,9 +165,10 @@ public static class UpdateService
     /// <summary>Starts the installer; false when the system started nothing.</summary>
     public static bool LaunchInstaller(string path)
     {
+        if (!File.Exists(path)) return false;
         // Off Windows a downloaded file is not executable until its mode says so.
-        if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(path)) chmod(path, Convert.ToInt32("755", 8));
-        return File.Exists(path) && Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }) is not null;
+        if (Environment.OSVersion.Platform == PlatformID.Unix) chmod(path, Convert.ToInt32("755", 8));
+        return Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }) is not null;
     }
 
     [DllImport("libc", SetLastError = true)]
