@@ -135,4 +135,15 @@ public class FormTests
             Assert.False(settings.DarkTheme);
         });
     }
+
+    [Fact]
+    public void Svg_path_data_with_numbers_after_a_close_reads_as_null()
+    {
+        var parse = typeof(Theme).Assembly.GetType("WinScraper.App.Theming.SvgPath")!.GetMethod("Parse")!;
+        var parsing = Task.Run(() => parse.Invoke(null, new object[] { "M0 0 L10 0 L10 10 Z 5 5" }));
+
+        Assert.True(parsing.Wait(TimeSpan.FromSeconds(10)), "The parse did not end.");
+        Assert.Null(parsing.Result);
+        Assert.NotNull(parse.Invoke(null, new object[] { "M0 0 L10 0 L10 10 Z" }));
+    }
 }

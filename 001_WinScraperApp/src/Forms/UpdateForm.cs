@@ -60,6 +60,7 @@ namespace WinScraper.App.Forms
         private string _failure = string.Empty;
         private int _percent;
         private bool _fitting, _userResized, _checkStarted, _detached;
+        private Size _sizeAtResizeBegin;
 
         /// <param name="settings">
         /// The shared settings instance; skipped versions and the last check
@@ -393,12 +394,19 @@ namespace WinScraper.App.Forms
             }
         }
 
+        protected override void OnResizeBegin(EventArgs e)
+        {
+            base.OnResizeBegin(e);
+            _sizeAtResizeBegin = Size;
+        }
+
         protected override void OnResizeEnd(EventArgs e)
         {
             base.OnResizeEnd(e);
-            // Only a resize that finishes outside FitToContent counts as the user's, and after it
-            // the dialog is never refitted.
-            if (!_fitting)
+            // Only a resize that finishes outside FitToContent and changed the size counts as the
+            // user's (moving the dialog raises this event too), and after it the dialog is never
+            // refitted.
+            if (!_fitting && Size != _sizeAtResizeBegin)
                 _userResized = true;
         }
 

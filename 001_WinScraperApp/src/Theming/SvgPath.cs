@@ -44,11 +44,13 @@ internal static class SvgPath
                 else
                 {
                     // Extra coordinate pairs after a move are implicit line-tos, keeping the same
-                    // relative or absolute case; other commands simply repeat.
+                    // relative or absolute case; other commands simply repeat. Close takes no
+                    // numbers, so numbers after it are malformed data.
                     command = command switch
                     {
                         'M' => 'L',
                         'm' => 'l',
+                        'Z' or 'z' => throw new FormatException("Numbers cannot follow a close command in SVG path data."),
                         _ => command
                     };
                 }

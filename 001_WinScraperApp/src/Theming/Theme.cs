@@ -869,7 +869,7 @@ public static class Theme
 
         protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs e)
         {
-            Rectangle bounds = e.Item.Bounds;
+            Rectangle bounds = new Rectangle(Point.Empty, e.Item.Size);
             using (Pen pen = new Pen(_palette.Border))
             {
                 if (e.Vertical)
