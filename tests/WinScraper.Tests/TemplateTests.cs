@@ -65,6 +65,13 @@ public class TemplateTests
         Assert.True(repository.DeleteUserTemplate(blank));
         Assert.False(File.Exists(path));
         Assert.Null(repository.GetById(9000));
+
+        // Two blanks made before either is saved keep their own ids, files and catalogue entries.
+        var first = repository.CreateBlank();
+        var second = repository.CreateBlank();
+        Assert.NotEqual(repository.SaveUserTemplate(first), repository.SaveUserTemplate(second));
+        Assert.Contains(first, repository.Templates);
+        Assert.Contains(second, repository.Templates);
     }
 
     [Fact]

@@ -65,6 +65,12 @@ namespace WinScraper.Core.Templates
         /// </summary>
         private IReadOnlyList<string> _loadErrors = Array.Empty<string>();
 
+        /// <summary>
+        /// Ids already handed out, so two blanks or copies created before either is saved never
+        /// share an id.
+        /// </summary>
+        private readonly HashSet<int> _issuedIds = new HashSet<int>();
+
         public TemplateRepository()
         {
         }
@@ -203,7 +209,8 @@ namespace WinScraper.Core.Templates
         /// Identifier a newly created user template will receive.
         ///
         /// The lowest id from <see cref="FirstUserTemplateId"/> upwards that no
-        /// loaded template uses and no file in the user folder is named after.
+        /// loaded template uses, no file in the user folder is named after and
+        /// no earlier call has handed out.
         /// </summary>
         public int NextUserTemplateId()
         {
@@ -226,9 +233,14 @@ namespace WinScraper.Core.Templates
 
             // Files are checked too, so a user file that failed to load still keeps its id
             // reserved. With 9000 and 9001 taken and bot-9002.json on disk, the result is 9003.
-            while (used.Contains(candidate) || UserFileExists(userFolder, candidate))
+            lock (_writeGate)
             {
-                candidate++;
+                while (used.Contains(candidate) || _issuedIds.Contains(candidate) || UserFileExists(userFolder, candidate))
+                {
+                    candidate++;
+                }
+
+                _issuedIds.Add(candidate);
             }
 
             return candidate;
@@ -326,13 +338,14 @@ namespace WinScraper.Core.Templates
                 Json.WriteFile(destination, template, true);
 
                 template.IsUserDefined = true;
-                template.SourcePath = destination;
 
                 DeleteRenamedFile(previousPath, destination);
 
                 // Publish follows the disk write, so the in-memory catalogue never shows a
-                // template whose file does not exist.
+                // template whose file does not exist. SourcePath still names the file the
+                // template was read from, so an edited copy whose id changed supersedes its entry.
                 Publish(template);
+                template.SourcePath = destination;
 
                 return destination;
             }
