@@ -204,10 +204,10 @@ public static class Theme
         // amount is clamped to 0..1, so the channels stay within 0..255. The alpha of both inputs
         // is ignored and the result is always opaque. With amount 0.5, R=100 and R=200 give 150.
         double t = amount < 0 ? 0 : (amount > 1 ? 1 : amount);
-        int a = (int)System.Math.Round(from.R + (to.R - from.R) * t);
-        int b = (int)System.Math.Round(from.G + (to.G - from.G) * t);
-        int c = (int)System.Math.Round(from.B + (to.B - from.B) * t);
-        return Color.FromArgb(255, a, b, c);
+        int red = (int)System.Math.Round(from.R + (to.R - from.R) * t);
+        int green = (int)System.Math.Round(from.G + (to.G - from.G) * t);
+        int blue = (int)System.Math.Round(from.B + (to.B - from.B) * t);
+        return Color.FromArgb(255, red, green, blue);
     }
 
     /// <summary>Styles a button as a filled primary action in the accent color.</summary>
