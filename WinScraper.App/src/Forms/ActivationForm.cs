@@ -163,7 +163,7 @@ public sealed class ActivationForm : Form
 
     private void BuildExpiredBanner()
     {
-        _expiredBanner = CreateCard("theme-surface-alt", OnBannerPaint);
+        _expiredBanner = CreateCard(Theme.TagSurfaceAlt, OnBannerPaint);
         _expiredBanner.Margin = new Padding(0, 0, 0, 10);
         _expiredBanner.Visible = _trialExpired;
 
@@ -180,7 +180,7 @@ public sealed class ActivationForm : Form
     /// </summary>
     private void BuildTrialCard()
     {
-        _trialCard = CreateCard("theme-surface", OnCardPaint);
+        _trialCard = CreateCard(Theme.TagSurface, OnCardPaint);
         _trialCard.Visible = !_trialExpired;
 
         _trialHeading = CreateHeadingLabel();
@@ -228,7 +228,7 @@ public sealed class ActivationForm : Form
 
     private void BuildKeyCard()
     {
-        _keyCard = CreateCard("theme-surface", OnCardPaint);
+        _keyCard = CreateCard(Theme.TagSurface, OnCardPaint);
 
         _keyHeading = CreateHeadingLabel();
         _keyBody = CreateBodyLabel();
@@ -267,7 +267,7 @@ public sealed class ActivationForm : Form
 
     private void BuildBuyCard()
     {
-        _buyCard = CreateCard("theme-surface", OnCardPaint);
+        _buyCard = CreateCard(Theme.TagSurface, OnCardPaint);
 
         _buyHeading = CreateHeadingLabel();
         _buyBody = CreateBodyLabel();
@@ -308,7 +308,7 @@ public sealed class ActivationForm : Form
             Visible = false
         };
 
-        _quitButton = CreateButton(default);
+        _quitButton = CreateButton(false);
         _quitButton.Anchor = AnchorStyles.Right;
         _quitButton.Margin = new Padding(8, 0, 0, 0);
         // Quit closes with Cancel and "later" closes with OK. Callers also read
@@ -316,7 +316,7 @@ public sealed class ActivationForm : Form
         _quitButton.DialogResult = DialogResult.Cancel;
         _quitButton.TabIndex = 6;
 
-        _laterButton = CreateButton(default);
+        _laterButton = CreateButton(false);
         _laterButton.Anchor = AnchorStyles.Right;
         _laterButton.Margin = new Padding(8, 0, 0, 0);
         _laterButton.DialogResult = DialogResult.OK;
@@ -843,7 +843,7 @@ public sealed class ActivationForm : Form
     {
         var cap = LicenseService.Current.MaxRecordsPerRun;
         // A cap of zero or less from the licence falls back to 20 for the trial text.
-        return cap > 0 ? cap : 20;
+        return cap > 0 ? cap : LicenseStatus.DefaultTrialRecordCap;
     }
 
     private static void ShowError(Label label, string message)

@@ -199,7 +199,7 @@ namespace WinScraper.App.Forms
                 ColumnCount = 1,
                 Margin = new Padding(0, 6, 0, 0),
                 Padding = new Padding(14, 10, 14, 12),
-                Tag = "theme-surface",
+                Tag = Theme.TagSurface,
                 Visible = false,
             };
             _card.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
