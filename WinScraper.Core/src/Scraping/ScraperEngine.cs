@@ -395,20 +395,20 @@ public sealed class ScraperEngine
             // Progress tracking: the first visible row is our fingerprint for "did the page actually change?".
             previousSignature = FirstRowSignature(extract) ?? previousSignature;
 
-            var before = await AdvanceWithRetriesAsync(job, extraction, pagination, pageNumber, result.Records.Count, previousSignature, rowsInDocument, progress, result, ct).ConfigureAwait(false);
-            if (before.Outcome != AdvanceOutcome.Advanced)
+            var advance = await AdvanceWithRetriesAsync(job, extraction, pagination, pageNumber, result.Records.Count, previousSignature, rowsInDocument, progress, result, ct).ConfigureAwait(false);
+            if (advance.Outcome != AdvanceOutcome.Advanced)
             {
-                stopReason = before.Reason;
+                stopReason = advance.Reason;
                 break;
             }
             // Rows extracted while confirming a click-advance are reused on the next pass, saving
             // a second extraction of the same page. Per-page actions discard them, because those
             // actions may change the DOM.
-            prefetched = before.Prefetched;
+            prefetched = advance.Prefetched;
 
             // A RowCount of -1 means the advance could not count rows; the explicit >= 0 guard
             // makes that count as "did not grow" and not as a change.
-            var grew = before.RowCount >= 0 && before.RowCount > rowsInDocument;
+            var grew = advance.RowCount >= 0 && advance.RowCount > rowsInDocument;
             // The stall counter resets when either new records were kept or the document grew.
             // Growth alone is enough, because in scroll mode the next pass is what actually
             // extracts the added rows.
@@ -636,8 +636,7 @@ public sealed class ScraperEngine
     /// </summary>
     private async Task<ExtractResult?> WaitForNewContentAsync(ExtractionDefinition extraction, string? previousSignature, int pageNumber, int startIndex, CancellationToken ct)
     {
-        var timeout = SelectorTimeoutMs;
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeout);
+        var deadline = DateTime.UtcNow.AddMilliseconds(SelectorTimeoutMs);
 
         while (true)
         {
@@ -713,10 +712,10 @@ public sealed class ScraperEngine
             default:
                 var outcome = await RunDomAsync<ActionResult>(DomRuntime.RunAction(action, substitutions), ct).ConfigureAwait(false);
                 LogActionResult(action, outcome);
-                var selectorKind = !string.IsNullOrWhiteSpace(action.Selector);
+                var hasSelector = !string.IsNullOrWhiteSpace(action.Selector);
                 // An action with a selector must also find its element; a non-optional action that
                 // misses throws and fails the run.
-                if (outcome is null || !outcome.Ok || (selectorKind && !outcome.Found)) RequireOptional(action, action.Selector ?? string.Empty);
+                if (outcome is null || !outcome.Ok || (hasSelector && !outcome.Found)) RequireOptional(action, action.Selector ?? string.Empty);
                 break;
         }
 
@@ -849,13 +848,11 @@ public sealed class ScraperEngine
     {
         if (!string.IsNullOrWhiteSpace(login.SignedInSelector))
         {
-            var found = await ExistsAsync(login.SignedInSelector, ct).ConfigureAwait(false);
-            return found;
+            return await ExistsAsync(login.SignedInSelector, ct).ConfigureAwait(false);
         }
         if (!string.IsNullOrWhiteSpace(login.SignedOutSelector))
         {
-            var found = await ExistsAsync(login.SignedOutSelector, ct).ConfigureAwait(false);
-            return !found;
+            return !await ExistsAsync(login.SignedOutSelector, ct).ConfigureAwait(false);
         }
         return null;
     }
