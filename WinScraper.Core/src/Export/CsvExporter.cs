@@ -71,7 +71,7 @@ public sealed class CsvExporter : IDataExporter
         var rows = records ?? Array.Empty<ScrapedRecord>();
         var settings = options ?? new ExportOptions();
         var delimiter = string.IsNullOrEmpty(settings.CsvDelimiter) ? "," : settings.CsvDelimiter;
-        var separator = string.IsNullOrEmpty(settings.ListSeparator) ? " | " : settings.ListSeparator;
+        var separator = string.IsNullOrEmpty(settings.ListSeparator) ? ValueFormatter.ListSeparator : settings.ListSeparator;
         var layout = ExportLayout.Create(columns, rows, settings.IncludeMetadata);
 
         var folder = Path.GetDirectoryName(filePath);

@@ -331,8 +331,7 @@ public sealed class XmlExporter : IDataExporter
         }
 
         // U+FFFE and U+FFFF are excluded by the upper bound, as XML 1.0 requires.
-        var code = (int)ch;
-        return (code >= 0x20 && code <= 0xD7FF) || (code >= 0xE000 && code <= 0xFFFD);
+        return (ch >= 0x20 && ch <= 0xD7FF) || (ch >= 0xE000 && ch <= 0xFFFD);
     }
 
     /// <summary>
